@@ -156,6 +156,8 @@ namespace SingleInstance
         public void Dispose()
         {
             Release();
+            // Closing the handle lets a later instance in this process create the mutex anew.
+            _processSync.Close();
             // The mutex is already released, so the finalizer is skipped.
             GC.SuppressFinalize(this);
         }
