@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 using MainForm = osd::OSDUtility.MainForm;
 
@@ -352,12 +351,11 @@ namespace Tests
 
             using (Osd osd = new Osd())
             {
-                // A second copy with no arguments leaves an empty value: the first stays.
+                // A second copy writes its command line to the value the first polls; an empty one
+                // leaves it running.
                 Osd.Main();
                 Assert.False(osd.UiThread.Join(1000));
-                Assert.Null(Registry.CurrentUser.OpenSubKey(MainForm.ProductRegistryPath).GetValue(MainForm.CommandLineRegKey));
-
-                Registry.CurrentUser.CreateSubKey(MainForm.ProductRegistryPath).SetValue(MainForm.CommandLineRegKey, "close");
+                Osd.Main("-t");
                 Assert.True(osd.UiThread.Join(1000));
             }
         }
