@@ -33,18 +33,12 @@ namespace Tests
             File.WriteAllText(AudioState, "0.48 0");
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Repository);
             Environment.SetEnvironmentVariable("AUDIO_ENDPOINT_STATE", AudioState);
-            Start();
-            // The subscription is made once the form is shown.
-            Assert.True(Until(() => Field("w") != null));
-        }
-
-        private void Start(params string[] args)
-        {
-            Form = null;
-            UiThread = new Thread(delegate () { Main(args); });
+            UiThread = new Thread(delegate () { Main(); });
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.Start();
             Until(() => (Form = FindForm()) != null && Form.IsHandleCreated || !UiThread.IsAlive);
+            // The subscription is made once the form is shown.
+            Assert.True(Until(() => Field("w") != null));
         }
 
         // The newest: Mono keeps a form that closed while loading in the list.
