@@ -308,7 +308,8 @@ namespace Tests
             Assert.False(File.Exists(calls));
 
             PowerSchemeChanged(16);
-            Assert.True(Osd.Until(() => File.Exists(calls)));
+            // The stand-in creates the file before it writes the line.
+            Assert.True(Osd.Until(() => File.Exists(calls) && new FileInfo(calls).Length > 0));
             Assert.Equal(new string[] { "SilentModeOff" }, File.ReadAllLines(calls));
         }
 
