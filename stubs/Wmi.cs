@@ -175,7 +175,7 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly int m_count;
 
@@ -188,9 +188,13 @@ namespace System.Management
         {
             get { return m_count; }
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex MetaClassQuery = new Regex(
             @"^\s*SELECT\s+\*\s+FROM\s+META_CLASS\s+WHERE\s+__CLASS\s*=\s*[""'](\w+)[""']\s*$", RegexOptions.IgnoreCase);
@@ -213,6 +217,10 @@ namespace System.Management
             }
             string folder = Repository.Folder(m_scope, null);
             return new ManagementObjectCollection(Directory.Exists(Path.Combine(folder, match.Groups[1].Value)) ? 1 : 0);
+        }
+
+        public void Dispose()
+        {
         }
     }
 

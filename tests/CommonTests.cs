@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using CommandLine.Utility;
 using Common.WindowsPatch;
 using Microsoft.Win32;
@@ -18,7 +20,8 @@ namespace Tests
         {
             Arguments arguments = new Arguments(new string[]
             {
-                "bare", "-a", "--b", "/c", "-d=1", "/e:2", "-f", "3", "-g=\"x y\"", "-h:'z'", "-H", "4", "-h=5", "-i:j:k"
+                "bare", "-a", "--b", "/c", "-d=1", "/e:2", "-f", "3", "-g=\"x y\"", "-h:'z'", "-H", "4", "-h=5", "-i:j:k",
+                "-j", "C:\\x", "-k", "http://host/p"
             });
 
             Assert.Null(arguments["bare"]);
@@ -31,6 +34,8 @@ namespace Tests
             Assert.Equal("x y", arguments["g"]);
             Assert.Equal("z", arguments["H"]);
             Assert.Equal("j:k", arguments["i"]);
+            Assert.Equal("C:\\x", arguments["j"]);
+            Assert.Equal("http://host/p", arguments["k"]);
             Assert.Null(arguments["t"]);
         }
     }
@@ -51,6 +56,20 @@ namespace Tests
             {
                 Assert.True(third.IsSingleInstance);
             }
+        }
+
+        [Fact]
+        public void AnOwnerLeftUndisposedIsFinalizedOnAnotherThread()
+        {
+            SingleProgramInstance owner = new SingleProgramInstance("-finalized");
+            Assert.True(owner.IsSingleInstance);
+            MethodInfo finalize = typeof(SingleProgramInstance).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance);
+            // The finalizer thread does not own the mutex.
+            Exception thrown = null;
+            Thread finalizer = new Thread(delegate () { try { finalize.Invoke(owner, null); } catch (Exception e) { thrown = e; } });
+            finalizer.Start();
+            finalizer.Join();
+            Assert.Null(thrown);
         }
     }
 
@@ -117,6 +136,32 @@ namespace Tests
             Assert.True(m_kb.IsAllWmiInstancesExist("root\\wmi", new string[0]));
             Assert.False(m_kb.IsAnyWmiInstanceExist("root\\wmi", null));
             Assert.False(m_kb.IsAllWmiInstancesExist("root\\wmi", null));
+        }
+
+        [Fact]
+        public void WorkAroundEndsWhenTheServiceCommandsWriteMuch()
+        {
+            // A cmd.exe that writes more than its pipes hold before it reads the commands.
+            string cmd = Path.Combine(m_repository, "cmd.exe");
+            File.WriteAllText(cmd, "#!/bin/sh\nyes | head -c 200000\nyes | head -c 200000 >&2\n" +
+                "while read line; do [ \"$line\" = exit ] && exit 0; done\n");
+            Process.Start("chmod", "+x " + cmd).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", m_repository + ":" + path);
+            try
+            {
+                MethodInfo workAround = typeof(KB928991).GetMethod("WorkAround", BindingFlags.NonPublic | BindingFlags.Instance);
+                Thread thread = new Thread(delegate () { workAround.Invoke(m_kb, null); });
+                thread.IsBackground = true;
+                thread.Start();
+                Assert.True(thread.Join(10000));
+                Assert.Equal(1, Registry.CurrentUser.OpenSubKey(KB928991.RegistryPath_KB928991).GetValue("Patched"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Registry.CurrentUser.DeleteSubKeyTree(KB928991.RegistryPath_KB928991.Replace("\\KB928991", ""), false);
+            }
         }
 
         [Fact]

@@ -670,7 +670,9 @@ namespace OSDUtility
                     Rectangle rect = new Rectangle(BRIGHT_LEFT_START + i * BRIGHT_UNIT_WIDTH, BRIGHT_BAR_TOP, BRIGHT_BAR_WIDTH, BRIGHT_BAR_HEIGHT);
                     SolidBrush blueBrush = new SolidBrush(Color.FromArgb(0, 0, 255));
                     g.FillRectangle(blueBrush, rect);
+                    blueBrush.Dispose();
                 }
+                g.Dispose();
                 return brightLevelMap;
             }
             catch (Exception e)
@@ -723,7 +725,9 @@ namespace OSDUtility
                     Rectangle rect = new Rectangle(VOL_LEFT_START + i * VOL_UNIT_WIDTH, VOL_BAR_TOP, VOL_BAR_WIDTH, VOL_BAR_HEIGHT);
                     SolidBrush blueBrush = new SolidBrush(Color.FromArgb(0, 0, 255));
                     g.FillRectangle(blueBrush, rect);
+                    blueBrush.Dispose();
                 }
+                g.Dispose();
                 return volLevelMap;
             }
             catch (Exception e)
@@ -966,7 +970,7 @@ namespace OSDUtility
                    typeof(PowerAware.POWERBROADCAST_SETTING));
                 // Use the UInt32 GUID
                 IntPtr offsetToData = ((IntPtr)( /*offset to Data*/
-                   (int)m.LParam + Marshal.SizeOf(ps)));
+                   (long)m.LParam + Marshal.SizeOf(ps)));
                 if (ps.PowerSetting ==
                    PowerAware.GUID_POWERSCHEME_PERSONALITY)
                 {

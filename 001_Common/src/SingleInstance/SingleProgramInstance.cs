@@ -83,11 +83,15 @@ namespace SingleInstance
         }
 
         /// <summary>
-        /// Tries to release the Mutex, if it was onwed. Does nothing if not.
+        /// Closes the Mutex, if it was owned. Does nothing if not. Only the owning thread can
+        /// release it, and the finalizer thread never is that thread.
         /// </summary>
         ~SingleProgramInstance()
         {
-            Release();
+            if (_owned)
+            {
+                _processSync.Close();
+            }
         }
 
         /// <summary>

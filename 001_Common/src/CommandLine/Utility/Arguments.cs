@@ -17,10 +17,11 @@ namespace CommandLine.Utility
         {
             Parameters = new StringDictionary();
 
-            // Splits off a leading -, -- or / and separates name from value at = or :. "/t" gives
-            // two parts, "-t=5" three and a bare word one. The cap of three keeps later separators
-            // in the value: "-a:b:c" gives "", "a", "b:c".
-            Regex Spliter = new Regex(@"^-{1,2}|^/|=|:",
+            // Splits off a leading -, -- or / and, after it, separates name from value at = or :.
+            // "/t" gives two parts, "-t=5" three and a bare word one, even when it holds = or :, so
+            // a value such as C:\x stays whole. The cap of three keeps later separators in the
+            // value: "-a:b:c" gives "", "a", "b:c".
+            Regex Spliter = new Regex(@"^-{1,2}|^/|(?<=^(?:-{1,2}|/)[^=:]*)[=:]",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             // Strips at most one quote at each end, so "'x'" becomes x.

@@ -63,12 +63,13 @@ namespace Common.WindowsPatch
         public ErrorCode IsAbleToRegisterWmiAcpiEvent()
         {
             ErrorCode retval = ErrorCode.S_OK;
+            ManagementEventWatcher eventWatcher = null;
 
             try
             {
                 WqlEventQuery eventQuery = new WqlEventQuery(WMIACPIEventClass);
                 ManagementScope managementScope = new ManagementScope(WMIACPINamespace);
-                ManagementEventWatcher eventWatcher = new ManagementEventWatcher(managementScope, eventQuery);
+                eventWatcher = new ManagementEventWatcher(managementScope, eventQuery);
 
                 eventWatcher.EventArrived += new EventArrivedEventHandler(HandleWMIACPIEvent);
                 eventWatcher.Start();
@@ -89,6 +90,14 @@ namespace Common.WindowsPatch
                 DebugInfoTrace(ex);
                 retval = ErrorCode.UNKNOWN;
             }
+            finally
+            {
+                // Still set when Start or Stop threw and the Dispose above was skipped.
+                if (eventWatcher != null)
+                {
+                    eventWatcher.Dispose();
+                }
+            }
 
             return retval;
         }
@@ -105,11 +114,13 @@ namespace Common.WindowsPatch
         {
             try
             {
-                ManagementObjectSearcher s = new ManagementObjectSearcher(szWmiNamespace, szWmiQuery, null);
-                ManagementObjectCollection objCol = s.Get();
-                if (objCol.Count > 0)
+                using (ManagementObjectSearcher s = new ManagementObjectSearcher(szWmiNamespace, szWmiQuery, null))
+                using (ManagementObjectCollection objCol = s.Get())
                 {
-                    return true;
+                    if (objCol.Count > 0)
+                    {
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -337,8 +348,11 @@ namespace Common.WindowsPatch
                         process.StartInfo.RedirectStandardInput = true;
                         process.StartInfo.RedirectStandardOutput = true;
                         // All commands go through the stdin of one cmd instance, so they run in
-                        // order and each finishes before the next is read.
+                        // order and each finishes before the next is read. Its output is read
+                        // and dropped, so a full pipe cannot stop cmd before it exits.
                         process.Start();
+                        process.BeginOutputReadLine();
+                        process.BeginErrorReadLine();
 
                         foreach (string szCommand in szCommandArray)
                         {
