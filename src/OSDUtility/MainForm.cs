@@ -246,10 +246,9 @@ namespace OSDUtility
                 info.osdIco[1] = IconToTransparentBitmap(rcManager.LoadIcon("wlan_off.ico"));
                 info.osdImg = null;
                 info.notificationIco = null;
-                // Each slot must equal the numeric value of the event it holds, because readers
-                // index with (int)WMIACPI.Event.X. Volume_Down has no slot of its own, and
-                // GetVolumeOSD reads the Volume_Up entry for both directions.
-                OSDInfoArray[2] = info;
+                // Readers index with (int)WMIACPI.Event.X. Volume_Down has no slot of its own,
+                // and GetVolumeOSD reads the Volume_Up entry for both directions.
+                OSDInfoArray[(int)WMIACPI.Event.WLAN] = info;
 
                 info.evt = WMIACPI.Event.Brightness;
                 info.IsIcon = false;
@@ -259,7 +258,7 @@ namespace OSDUtility
                 info.osdImg = new Bitmap[1];
                 info.osdImg[0] =MakeTransparentBitmap((Bitmap)rcManager.LoadImage("osd_brightness8.bmp"), System.Drawing.Color.FromArgb(255, 255, 0, 255));
                 info.notificationIco = null;
-                OSDInfoArray[8] = info;
+                OSDInfoArray[(int)WMIACPI.Event.Brightness] = info;
 
                 info.evt = WMIACPI.Event.Mute;
                 info.IsIcon = true;
@@ -270,7 +269,7 @@ namespace OSDUtility
                 info.osdIco[1] = IconToTransparentBitmap(rcManager.LoadIcon("sound_speak.ico"));
                 info.osdImg = null;
                 info.notificationIco = null;
-                OSDInfoArray[10] = info;
+                OSDInfoArray[(int)WMIACPI.Event.Mute] = info;
                 
                 info.evt = WMIACPI.Event.LockKeys;
                 info.IsIcon = true;
@@ -288,7 +287,7 @@ namespace OSDUtility
                 info.notificationIco[0] = rcManager.LoadIcon("tray_capslock.ico");
                 info.notificationIco[1] = rcManager.LoadIcon("tray_numlock.ico");
                 info.notificationIco[2] = rcManager.LoadIcon("tray_scrlock.ico");
-                OSDInfoArray[28] = info;
+                OSDInfoArray[(int)WMIACPI.Event.LockKeys] = info;
 
                 info.evt = WMIACPI.Event.Touch_Pad;
                 info.IsIcon = true;
@@ -300,7 +299,7 @@ namespace OSDUtility
                 info.osdImg = null;
                 info.notificationIco = new Icon[1];
                 info.notificationIco[0] = rcManager.LoadIcon("tray_tpd_off.ico");
-                OSDInfoArray[35] = info;
+                OSDInfoArray[(int)WMIACPI.Event.Touch_Pad] = info;
 
                 info.evt = WMIACPI.Event.Silent_Mode;
                 info.IsIcon = true;
@@ -312,7 +311,7 @@ namespace OSDUtility
                 info.osdImg = null;
                 info.notificationIco = new Icon[1];
                 info.notificationIco[0] = rcManager.LoadIcon("tray_slm_on.ico");
-                OSDInfoArray[36] = info;
+                OSDInfoArray[(int)WMIACPI.Event.Silent_Mode] = info;
 
                 info.evt = WMIACPI.Event.Volume_Up;
                 info.IsIcon = false;
@@ -323,7 +322,7 @@ namespace OSDUtility
                 info.osdImg[0] =MakeTransparentBitmap((Bitmap)rcManager.LoadImage("osd_sound_vol.bmp"), System.Drawing.Color.FromArgb(255, 255, 0, 255));
                 info.osdImg[1] =MakeTransparentBitmap((Bitmap)rcManager.LoadImage("osd_sound_vol2.bmp"), System.Drawing.Color.FromArgb(255, 255, 0, 255));
                 info.notificationIco = null;
-                OSDInfoArray[37] = info;
+                OSDInfoArray[(int)WMIACPI.Event.Volume_Up] = info;
             }
             catch (Exception e)
             {
@@ -691,7 +690,7 @@ namespace OSDUtility
                 // 0.94*15 = 14.1 gives 14. The added 0.001 keeps a product stored just under a
                 // whole number, such as 2.9999, from dropping a step. A volume set elsewhere, say
                 // 0.50, reads as 7, so the next step up snaps to the table value 0.54.
-                int vol = (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * 15.0f + 0.001);
+                int vol = (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * OSD_VOLUME_MAX_LEVEL + 0.001);
                 if (IsVolUp)
                 {
                     // At step 15 an Up keeps the level at 15 and rewrites the top scalar; a Down
