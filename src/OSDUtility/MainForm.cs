@@ -463,8 +463,6 @@ namespace OSDUtility
                     device = deviceEnumerator.GetDefaultAudioEndpoint(
                         CoreAudioApi.EDataFlow.eRender,
                         CoreAudioApi.ERole.eMultimedia);
-                    // Dump the endpoint volume:
-                    float X = device.AudioEndpointVolume.MasterVolumeLevelScalar;
                 }
             }
             catch (Exception e)
@@ -967,9 +965,6 @@ namespace OSDUtility
                    Marshal.PtrToStructure(
                    m.LParam,
                    typeof(PowerAware.POWERBROADCAST_SETTING));
-                // Use the UInt32 GUID
-                IntPtr offsetToData = ((IntPtr)( /*offset to Data*/
-                   (long)m.LParam + Marshal.SizeOf(ps)));
                 if (ps.PowerSetting ==
                    PowerAware.GUID_POWERSCHEME_PERSONALITY)
                 {
