@@ -38,7 +38,7 @@ namespace Tests
             UiThread.Start();
             Until(() => (Form = FindForm()) != null && Form.IsHandleCreated || !UiThread.IsAlive);
             // The subscription is made once the form is shown.
-            Assert.True(Until(() => Field("w") != null));
+            Assert.True(Until(() => Field("wmiAcpi") != null));
         }
 
         // The newest: Mono keeps a form that closed while loading in the list.

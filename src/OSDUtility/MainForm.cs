@@ -83,8 +83,8 @@ namespace OSDUtility
         private Proshot.ResourceManager.Resourcer rcManager = new Proshot.ResourceManager.Resourcer(Proshot.ResourceManager.LoadMethod.FromCurrentCode);
         CoreAudioApi.MMDevice device;
         WMIACPI.ControlEvent advEvent = WMIACPI.ControlEvent.SilentModeOff;
-        private WMIACPI w;
-        private PowerAware pa;
+        private WMIACPI wmiAcpi;
+        private PowerAware powerAware;
         private Boolean isPowerAwared = false;
         public String[] Args = null;
         private enum OSDPosition
@@ -1008,9 +1008,9 @@ namespace OSDUtility
                     case WMIACPI.ControlEvent.SilentModeOff:
                         {
                             //disable "SilentMode" function
-                            if (w != null)
+                            if (wmiAcpi != null)
                             {
-                                w.SetSilentModeOff();
+                                wmiAcpi.SetSilentModeOff();
                             }
                         }
                         break;
@@ -1078,9 +1078,9 @@ namespace OSDUtility
             {
                 // Created only in Shown, after Load has filled OSDInfoArray, the tray icons and
                 // device, which the event paths here use without null checks.
-                w=new WMIACPI(this);
+                wmiAcpi=new WMIACPI(this);
                 //Handle the Silent Mode On in Windows7
-                pa = new PowerAware(this);//Handle the Silent Mode On in Windows7
+                powerAware = new PowerAware(this);//Handle the Silent Mode On in Windows7
             }
             catch (Exception ex)
             {
